@@ -1,0 +1,152 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx;
+using ExitGames.Client.Photon;
+using HarmonyLib;
+using Photon.Pun;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace NortaVex
+{
+    [HarmonyPatch]
+    internal static class NortaVexMissingViewRpcQuietPatch
+    {
+        private static readonly HashSet<string> AlranixNoisyMissingViewRpcs = new HashSet<string>(StringComparer.Ordinal)
+        {
+            "GrabLinkRPC",
+            "GrabPointSyncRPC",
+            "GrabStartedRPC",
+            "GrabEndedRPC",
+            "RPC_RequestEquip"
+        };
+
+        private static MethodBase TargetMethod()
+        {
+            return AccessTools.Method(typeof(PhotonNetwork), "ExecuteRpc");
+        }
+
+        private static bool Prefix(Hashtable rpcData)
+        {
+            // With the plugin absent or disabled, the original method always runs.
+            if (NortaVexPlugin.Instance == null || !NortaVexPlugin.Instance.AlranixEnabled.Value)
+            {
+                return true;
+            }
+
+            byte targetActorsKey;
+            byte methodNameKey;
+            byte methodShortcutKey;
+            // If the keys can't be resolved, nothing is filtered and every RPC passes through
+            // unchanged.
+            if (!NortaVexRuntime.AlranixTryGetRpcHashtableKeys(out targetActorsKey, out methodNameKey, out methodShortcutKey))
+            {
+                return true;
+            }
+
+            int photonViewId;
+            // The entry under this key is treated as the PhotonView id. A missing or non-int value
+            // leaves the call to Photon's own handling.
+            if (rpcData == null || !rpcData.ContainsKey(targetActorsKey) || !(rpcData[targetActorsKey] is int))
+            {
+                return true;
+            }
+            photonViewId = (int)rpcData[targetActorsKey];
+
+            // The message is dropped only when the target view no longer exists locally; calls for
+            // live views always run normally.
+            if (PhotonNetwork.GetPhotonView(photonViewId) != null)
+            {
+                return true;
+            }
+
+            string rpcName = AlranixGetRpcMethodName(rpcData, methodNameKey, methodShortcutKey);
+            // Returning false skips ExecuteRpc, so only the listed grab and equip calls aimed at a
+            // missing view are silenced. An unresolved name lets the call through.
+            return string.IsNullOrEmpty(rpcName) || !AlranixNoisyMissingViewRpcs.Contains(rpcName);
+        }
+
+        private static string AlranixGetRpcMethodName(Hashtable rpcData, byte methodNameKey, byte methodShortcutKey)
+        {
+            // The shortcut index takes precedence over the name. An index outside RpcList falls
+            // back to the name entry instead of failing.
+            if (rpcData.ContainsKey(methodShortcutKey) && rpcData[methodShortcutKey] is short)
+            {
+                short rpcIndex = (short)rpcData[methodShortcutKey];
+                List<string> rpcList = PhotonNetwork.PhotonServerSettings.RpcList;
+                if (rpcIndex >= 0 && rpcIndex < rpcList.Count)
+                {
+                    return rpcList[rpcIndex];
+                }
+            }
+
+            if (!rpcData.ContainsKey(methodNameKey))
+            {
+                return null;
+            }
+
+            return rpcData[methodNameKey] as string;
+        }
+    }
+
+    [HarmonyPatch]
+    internal static class NortaVexExtractionActivationGuardPatch
+    {
+        private static IEnumerable<MethodBase> TargetMethods()
+        {
+            yield return AccessTools.Method(typeof(RoundDirector), "RequestExtractionPointActivationRPC");
+            yield return AccessTools.Method(typeof(RoundDirector), "ExtractionPointActivateRPC");
+        }
+
+        private static bool Prefix(int photonViewID, MethodBase __originalMethod)
+        {
+            if (AlranixIsValidExtractionPointView(photonViewID))
+            {
+                return true;
+            }
+
+            string rpcName = __originalMethod?.Name ?? "unknown extraction activation RPC";
+            NortaVexPlugin.Instance?.AlranixLog.LogDebug(
+                $"NortaVex ignored {rpcName} for missing/stale extraction point PhotonView {photonViewID}.");
+            // Skipping the original prevents activation for a point this client cannot resolve.
+            return false;
+        }
+
+        private static bool AlranixIsValidExtractionPointView(int photonViewID)
+        {
+            // Ids of zero or below never name a network view, so they are rejected before any
+            // lookup.
+            if (photonViewID <= 0)
+            {
+                return false;
+            }
+
+            PhotonView photonView = PhotonView.Find(photonViewID);
+            // The view must still exist and carry an ExtractionPoint. A view reused by another
+            // object counts as stale.
+            return photonView != null && photonView.gameObject != null && photonView.GetComponent<ExtractionPoint>() != null;
+        }
+    }
+}
+
+namespace Microsoft.CodeAnalysis
+{
+    internal sealed class EmbeddedAttribute : Attribute
+    {
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Module, AllowMultiple = false, Inherited = false)]
+    internal sealed class RefSafetyRulesAttribute : Attribute
+    {
+        public readonly int Version;
+
+        public RefSafetyRulesAttribute(int version)
+        {
+            Version = version;
+        }
+    }
+}
