@@ -113,7 +113,7 @@ namespace NortaVex
             return false;
         }
 
-        private static bool AlranixIsValidExtractionPointView(int photonViewID)
+        internal static bool AlranixIsValidExtractionPointView(int photonViewID)
         {
             // Ids of zero or below never name a network view, so they are rejected before any
             // lookup.

@@ -46,6 +46,9 @@ internal sealed class NortaVexRuntime : MonoBehaviour
     private static readonly FieldInfo AlranixLevelGeneratorDeathHeadPrefabField = AccessTools.Field(typeof(LevelGenerator), "PlayerDeathHeadPrefab");
     private static readonly FieldInfo AlranixLevelGeneratorTumblePrefabField = AccessTools.Field(typeof(LevelGenerator), "PlayerTumblePrefab");
     private static readonly FieldInfo AlranixPhotonRemoveFilterField = AccessTools.Field(typeof(PhotonNetwork), "removeFilter");
+    private static readonly FieldInfo AlranixPhotonKeyByteZeroField = AccessTools.Field(typeof(PhotonNetwork), "keyByteZero");
+    private static readonly FieldInfo AlranixPhotonKeyByteThreeField = AccessTools.Field(typeof(PhotonNetwork), "keyByteThree");
+    private static readonly FieldInfo AlranixPhotonKeyByteFiveField = AccessTools.Field(typeof(PhotonNetwork), "keyByteFive");
     private static readonly FieldInfo AlranixPhotonKeyByteSevenField = AccessTools.Field(typeof(PhotonNetwork), "keyByteSeven");
     private static readonly FieldInfo AlranixPhotonServerCleanOptionsField = AccessTools.Field(typeof(PhotonNetwork), "ServerCleanOptions");
     private static readonly MethodInfo AlranixPhotonRaiseEventInternalMethod = AccessTools.Method(typeof(PhotonNetwork), "RaiseEventInternal");
@@ -287,6 +290,81 @@ internal sealed class NortaVexRuntime : MonoBehaviour
     {
         AlranixPrepareLiveJoinLevelDescriptor(runManager, changeLevelType);
         AlranixEnsureRunLevelWaitingRoomMode();
+    }
+
+    /// <summary>
+    /// PUN keys its RPC event hashtable by private static bytes: the target view id, the method name
+    /// and the RpcList shortcut. Returns false when any of them can't be read, so nothing is filtered.
+    /// </summary>
+    internal static bool AlranixTryGetRpcHashtableKeys(out byte targetActorsKey, out byte methodNameKey, out byte methodShortcutKey)
+    {
+        object? viewKey = AlranixPhotonKeyByteZeroField?.GetValue(null);
+        object? nameKey = AlranixPhotonKeyByteThreeField?.GetValue(null);
+        object? shortcutKey = AlranixPhotonKeyByteFiveField?.GetValue(null);
+        targetActorsKey = viewKey is byte viewKeyByte ? viewKeyByte : default;
+        methodNameKey = nameKey is byte nameKeyByte ? nameKeyByte : default;
+        methodShortcutKey = shortcutKey is byte shortcutKeyByte ? shortcutKeyByte : default;
+        return viewKey is byte && nameKey is byte && shortcutKey is byte;
+    }
+
+    /// <summary>
+    /// Returns true, so the activation request is cancelled, when the id names no live extraction
+    /// point.
+    /// </summary>
+    internal bool AlranixTryBlockInvalidExtractionActivation(int photonViewID)
+    {
+        return !NortaVexExtractionActivationGuardPatch.AlranixIsValidExtractionPointView(photonViewID);
+    }
+
+    /// <summary>
+    /// Joiners held outside the level (waiting-room mode or the holding cell) can't reach the truck.
+    /// While one is held, the truck check answers over the other players only and returns true;
+    /// otherwise it returns false and the game's own check runs.
+    /// </summary>
+    internal bool AlranixTryEvaluatePlayersAllInTruck(out bool allInTruck)
+    {
+        allInTruck = false;
+        if (!AlranixCanHostLateJoinLogic() || !AlranixHasHeldLateJoiners())
+        {
+            return false;
+        }
+
+        allInTruck = SemiFunc.PlayerGetList()
+            .Where(avatar => avatar != null && !AlranixIsHeldLateJoiner(avatar))
+            .All(avatar => avatar.RoomVolumeCheck != null && avatar.RoomVolumeCheck.inTruck);
+        return true;
+    }
+
+    /// <summary>
+    /// A held joiner is no part of the truck's outcome: while one is held, the self-destruction acts
+    /// on the other players only and the game's handler is skipped. Otherwise it returns false and
+    /// the game's handler runs unchanged.
+    /// </summary>
+    internal bool AlranixTryHandlePlayerSelfDestruction(TruckScreenText truckScreenText)
+    {
+        if (!AlranixCanHostLateJoinLogic() || !AlranixHasHeldLateJoiners())
+        {
+            return false;
+        }
+
+        foreach (PlayerAvatar avatar in SemiFunc.PlayerGetList().Where(avatar => avatar != null && !AlranixIsHeldLateJoiner(avatar)))
+        {
+            avatar.PlayerDeath(-1);
+        }
+
+        NortaVexPlugin.Instance!.AlranixLog.LogInfo($"NortaVex kept {_alranixDeferredWaitingRoomActors.Count + _alranixHostWaitingActors.Count} held late joiners out of the truck self-destruction on {truckScreenText.name}.");
+        return true;
+    }
+
+    private bool AlranixHasHeldLateJoiners()
+    {
+        return _alranixDeferredWaitingRoomActors.Count > 0 || _alranixHostWaitingActors.Count > 0;
+    }
+
+    private bool AlranixIsHeldLateJoiner(PlayerAvatar avatar)
+    {
+        int actorNumber = avatar.photonView != null ? avatar.photonView.OwnerActorNr : 0;
+        return _alranixDeferredWaitingRoomActors.Contains(actorNumber) || _alranixHostWaitingActors.Contains(actorNumber);
     }
 
     /// <summary>
