@@ -86,7 +86,7 @@ public class RunManager : MonoBehaviour
             ChangeLevelType.MainMenu => levelMainMenu,
             ChangeLevelType.LobbyMenu => levelLobbyMenu,
             ChangeLevelType.Shop => levelShop,
-            _ => levels[levelsCompleted % levels.Count]
+            _ => levels[(levels.IndexOf(levelCurrent) + 1) % levels.Count]
         };
         Engine.LoadScene(levelCurrent.name);
     }
