@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using NortaVex;
+using Photon.Pun;
+using Photon.Realtime;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace NortaVex.Tests;
+
+/// <summary>Starts the plug-in as the loader does, on the stand-in hosts, and quits the game after each test.</summary>
+public abstract class PluginTest : IDisposable
+{
+    protected static readonly string ConfigPath = Path.Combine("BepInEx", "config", "alranix.repo.nortavex.cfg");
+
+    protected NortaVexPlugin Plugin = null!;
+
+    protected static Room Room => PhotonNetwork.CurrentRoom!;
+
+    protected static RunManager Run => RunManager.instance;
+
+    /// <summary>Config lines, when given, are the user's edited config file.</summary>
+    protected NortaVexPlugin Load(params string[] config)
+    {
+        File.Delete(ConfigPath);
+        if (config.Length > 0)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
+            File.WriteAllLines(ConfigPath, config);
+        }
+
+        return Plugin = new GameObject("BepInEx_Manager").AddComponent<NortaVexPlugin>();
+    }
+
+    protected void LoadInRunLevel(params string[] config)
+    {
+        Load(config);
+        GameHost.HostRunLevel();
+    }
+
+    /// <summary>A player joins, and their avatar reaches the host and is spawned by the level.</summary>
+    protected static PlayerAvatar JoinAndSpawn(out Player joiner)
+    {
+        joiner = GameHost.Join("Latecomer");
+        PlayerAvatar avatar = GameHost.AddAvatar(joiner);
+        LevelGenerator.Instance.PlayerSpawn();
+        return avatar;
+    }
+
+    protected static void Frames(float seconds)
+    {
+        float end = Time.unscaledTime + seconds - 0.01f;
+        while (Time.unscaledTime < end)
+        {
+            Engine.Frame();
+        }
+    }
+
+    public void Dispose() => Engine.Quit();
+}
