@@ -24,10 +24,10 @@ public abstract class PluginTest : IDisposable
     /// <summary>Config lines, when given, are the user's edited config file.</summary>
     protected NortaVexPlugin Load(params string[] config)
     {
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
         File.Delete(ConfigPath);
         if (config.Length > 0)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath)!);
             File.WriteAllLines(ConfigPath, config);
         }
 
@@ -49,12 +49,12 @@ public abstract class PluginTest : IDisposable
         return avatar;
     }
 
-    protected static void Frames(float seconds)
+    protected static void Frames(float seconds, float step = 0.1f)
     {
-        float end = Time.unscaledTime + seconds - 0.01f;
+        float end = Time.unscaledTime + seconds - (step / 10f);
         while (Time.unscaledTime < end)
         {
-            Engine.Frame();
+            Engine.Frame(step);
         }
     }
 
