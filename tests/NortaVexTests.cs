@@ -5,7 +5,6 @@ using NortaVex;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace NortaVex.Tests;
@@ -85,10 +84,6 @@ public class RoomTests : PluginTest
 
 public class LateJoinTests : PluginTest
 {
-    private static string Scene => SceneManager.GetActiveScene().name;
-
-    private static PlayerAvatar HostAvatar => SemiFunc.PlayerGetList().Single(avatar => avatar.photonView.OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber);
-
     private static int Sent(Player target, string method) => Room.SentRpcs.Count(sent => sent.Target == target && sent.Method == method);
 
     [Fact]
@@ -253,8 +248,6 @@ public class LateJoinTests : PluginTest
 
 public class SettleRuleTests : PluginTest
 {
-    private static string Scene => SceneManager.GetActiveScene().name;
-
     [Fact]
     public void SettleTimeoutIsAtLeastOneSecond()
     {
@@ -283,7 +276,7 @@ public class SettleRuleTests : PluginTest
     }
 
     [Fact]
-    public void JoinerSettlesOnTheLevelAnimationOrAfterTheFlooredSettleDelay()
+    public void SettleDelayIsAtLeastThreeQuartersOfASecond()
     {
         LoadInRunLevel("[WaitingRoom]", "SceneSwitchSettleDelay = 0.1");
         JoinAndSpawn(out _);
@@ -307,8 +300,6 @@ public class SettleRuleTests : PluginTest
 
 public class GuardTests : PluginTest
 {
-    private static PlayerAvatar HostAvatar => SemiFunc.PlayerGetList().Single();
-
     private static ExitGames.Client.Photon.Hashtable RpcEvent(int viewId, string? name, short? shortcut = null, params object[] args)
     {
         ExitGames.Client.Photon.Hashtable rpc = new() { [(byte)0] = viewId, [(byte)4] = args };

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using NortaVex;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,6 +22,10 @@ public abstract class PluginTest : IDisposable
     protected static Room Room => PhotonNetwork.CurrentRoom!;
 
     protected static RunManager Run => RunManager.instance;
+
+    protected static string Scene => SceneManager.GetActiveScene().name;
+
+    protected static PlayerAvatar HostAvatar => SemiFunc.PlayerGetList().Single(avatar => avatar.photonView.OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber);
 
     /// <summary>Config lines, when given, are the user's edited config file.</summary>
     protected NortaVexPlugin Load(params string[] config)
