@@ -69,11 +69,11 @@ namespace NortaVex
 
         private static string AlranixGetRpcMethodName(Hashtable rpcData, byte methodNameKey, byte methodShortcutKey)
         {
-            // The shortcut index takes precedence over the name. An index outside RpcList falls
+            // The shortcut index, which PUN sends as a byte, takes precedence over the name. An index outside RpcList falls
             // back to the name entry instead of failing.
-            if (rpcData.ContainsKey(methodShortcutKey) && rpcData[methodShortcutKey] is short)
+            if (rpcData.ContainsKey(methodShortcutKey) && rpcData[methodShortcutKey] is byte)
             {
-                short rpcIndex = (short)rpcData[methodShortcutKey];
+                byte rpcIndex = (byte)rpcData[methodShortcutKey];
                 List<string> rpcList = PhotonNetwork.PhotonServerSettings.RpcList;
                 if (rpcIndex >= 0 && rpcIndex < rpcList.Count)
                 {

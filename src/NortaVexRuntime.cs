@@ -498,7 +498,7 @@ internal sealed class NortaVexRuntime : MonoBehaviour
 
     private void AlranixPrepareLiveJoinRoomState()
     {
-        if (_alranixLiveJoinCachePrepared || !AlranixLiveJoinEnabled() || !AlranixCanHostRoomControl() || !SemiFunc.RunIsLevel())
+        if (_alranixLiveJoinCachePrepared || !AlranixLiveJoinEnabled() || !AlranixCanHostLateJoinLogic() || !SemiFunc.RunIsLevel())
         {
             return;
         }
@@ -510,8 +510,9 @@ internal sealed class NortaVexRuntime : MonoBehaviour
         }
 
         // Removing the buffered GenerateDone stops a joiner from entering Start by itself. The
-        // host sends GenerateDone per player once they pass the identity checks. The flag makes
-        // this run once per scene.
+        // host sends GenerateDone per player once they pass the identity checks. It is buffered
+        // only once the level has generated, so this waits for that. The flag makes this run once
+        // per scene.
         PhotonNetwork.RemoveBufferedRPCs(photonView.ViewID, "GenerateDone");
         _alranixLiveJoinCachePrepared = true;
         NortaVexPlugin.Instance!.AlranixLog.LogInfo("NortaVex removed buffered GenerateDone so live joiners can be staged into Start only after the host decides they are ready.");
@@ -1297,7 +1298,9 @@ internal sealed class NortaVexRuntime : MonoBehaviour
             return true;
         }
 
-        if (!AlranixCanHostRoomControl() || !SemiFunc.RunIsLevel())
+        // The level generator's buffered RPCs exist only once the level has generated, so the
+        // prune waits for that rather than latching on an empty cache.
+        if (!AlranixCanHostLateJoinLogic() || !SemiFunc.RunIsLevel())
         {
             return false;
         }
@@ -1317,13 +1320,11 @@ internal sealed class NortaVexRuntime : MonoBehaviour
         }
 
         _alranixRunLevelCachePruned = true;
-        // Switching to waiting-room mode drops all live-join tracking and any held scene change.
-        // Nobody is waiting to settle into this level any more, so a held switch would only add
-        // delay.
+        // Switching to waiting-room mode drops all live-join tracking. Nobody is waiting to settle
+        // into this level any more, so a held scene change is replayed on the next frame.
         _alranixHostWaitingActors.Clear();
         _nortaVexDetectedAt.Clear();
         _nortaVexReadyAt.Clear();
-        _alranixDelayedSceneChange = null;
         NortaVexPlugin.Instance!.AlranixLog.LogInfo($"NortaVex pruned buffered active-level state for {prunedViews} Photon views. New joiners will wait for the next scene instead of loading into the live run.");
         return true;
     }
@@ -1333,7 +1334,8 @@ internal sealed class NortaVexRuntime : MonoBehaviour
     /// support objects set up, enemies backfilled, at least 0.5s since detection). After that,
     /// either the level animation has finished or the configured settle delay has passed. That
     /// delay is at least 0.75s. For example, with config 0.5 the floor wins and the joiner settles
-    /// at 0.75s.
+    /// at 0.75s. With live join, the joiner also needs the live run state replayed, since the
+    /// handshake runs only while they are tracked.
     /// </summary>
     private bool AlranixIsLateJoinerSettled(PlayerAvatar avatar, float detectedAt)
     {
@@ -1355,6 +1357,11 @@ internal sealed class NortaVexRuntime : MonoBehaviour
         // An actor number of 0 (no view) skips the enemy check rather than failing it.
         int actorNumber = avatar.photonView != null ? avatar.photonView.OwnerActorNr : 0;
         if (actorNumber > 0 && !_alranixEnemyRegisteredActors.Contains(actorNumber))
+        {
+            return false;
+        }
+
+        if (AlranixLiveJoinEnabled() && !_alranixLiveStateReplayedActors.Contains(actorNumber))
         {
             return false;
         }

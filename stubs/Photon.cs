@@ -175,7 +175,7 @@ namespace Photon.Pun
         internal static void ExecuteRpc(Hashtable rpcData)
         {
             int viewId = (int)rpcData[keyByteZero]!;
-            string? methodName = rpcData[keyByteFive] is short shortcut ? PhotonServerSettings.RpcList[shortcut] : rpcData[keyByteThree] as string;
+            string? methodName = rpcData[keyByteFive] is byte shortcut ? PhotonServerSettings.RpcList[shortcut] : rpcData[keyByteThree] as string;
             object[] arguments = rpcData[keyByteFour] as object[] ?? Array.Empty<object>();
             CurrentRoom!.ExecutedRpcs.Add((viewId, methodName));
             PhotonView? view = GetPhotonView(viewId);

@@ -133,15 +133,42 @@ public class LateJoinTests : PluginTest
         Assert.Equal("Level - Manor", Scene);
     }
 
+    [Theory]
+    [InlineData(true, "GenerateDone")]
+    [InlineData(false, null)]
+    public void BufferedLevelStateIsPrunedOnlyOnceTheLevelHasGenerated(bool liveJoin, string? pruned)
+    {
+        LoadInRunLevel("[General]", $"LiveJoinActiveLevels = {liveJoin}");
+        LevelGenerator.Instance.Generated = false;
+        Frames(0.5f);
+        Assert.Empty(Room.RemovedBufferedRpcs);
+        LevelGenerator.Instance.Generated = true;
+        Engine.Frame();
+        Assert.Contains((LevelGenerator.Instance.GetComponent<PhotonView>()!.ViewID, pruned), Room.RemovedBufferedRpcs);
+    }
+
     [Fact]
-    public void SceneChangeIsHeldUntilTheJoinerSettlesAndReplayedOnce()
+    public void HeldSceneChangeIsReplayedWhenWaitingRoomModeStarts()
     {
         LoadInRunLevel();
         JoinAndSpawn(out _);
         Run.ChangeLevel(false, false, RunManager.ChangeLevelType.Normal);
-        Frames(1.2f);
-        Assert.Equal("Level - Station", Scene);
         Frames(0.5f);
+        Plugin.AlranixLiveJoinActiveLevels.Value = false;
+        Engine.Frame();
+        Engine.Frame();
+        Assert.Equal("Level - Manor", Scene);
+    }
+
+    [Fact]
+    public void SceneChangeIsHeldUntilTheJoinerIsSyncedAndReplayedOnce()
+    {
+        LoadInRunLevel();
+        JoinAndSpawn(out _);
+        Run.ChangeLevel(false, false, RunManager.ChangeLevelType.Normal);
+        Frames(4.4f);
+        Assert.Equal("Level - Station", Scene);
+        Frames(0.6f);
         Assert.Equal("Level - Manor", Scene);
         Frames(2f);
         Assert.Equal("Level - Manor", Scene);
@@ -174,7 +201,7 @@ public class LateJoinTests : PluginTest
     [Fact]
     public void LiveJoinerIsStagedIntoTheLevelAtTheRuntimeDelaysOnce()
     {
-        LoadInRunLevel("[WaitingRoom]", "SceneSwitchSettleDelay = 6");
+        LoadInRunLevel();
         JoinAndSpawn(out Player joiner);
         string[] replay = { "ReceiveSyncData", "SetItemNameRPC", "GetValueRPC", "UpdateHealthRPC", "CrownPlayerRPC", "SyncHaul", "ExtractionPointsUnlockRPC" };
 
@@ -196,9 +223,7 @@ public class LateJoinTests : PluginTest
     [Fact]
     public void QueuedJoinerIsParkedAndLeashedNoMoreOftenThanTheCooldown()
     {
-        LoadInRunLevel("[General]", "LiveJoinActiveLevels = false");
-        // Without a run manager view waiting-room mode can't start, so joiners are queued instead.
-        Object.Destroy(Run.GetComponent<PhotonView>()!);
+        LoadInQueueMode();
         PlayerAvatar avatar = JoinAndSpawn(out _);
         Vector3 spot = avatar.transform.position;
         Assert.Equal(2.2f, Vector3.Distance(spot, Vector3.zero), 3);
@@ -278,7 +303,7 @@ public class SettleRuleTests : PluginTest
     [Fact]
     public void SettleDelayIsAtLeastThreeQuartersOfASecond()
     {
-        LoadInRunLevel("[WaitingRoom]", "SceneSwitchSettleDelay = 0.1");
+        LoadInQueueMode("[WaitingRoom]", "SceneSwitchSettleDelay = 0.1");
         JoinAndSpawn(out _);
         Run.ChangeLevel(false, false, RunManager.ChangeLevelType.Normal);
         Frames(0.85f, 0.02f);
@@ -290,7 +315,7 @@ public class SettleRuleTests : PluginTest
     [Fact]
     public void JoinerWithTheLevelAnimationDoneSettlesBeforeTheSettleDelay()
     {
-        LoadInRunLevel();
+        LoadInQueueMode();
         JoinAndSpawn(out _).levelAnimationCompleted = true;
         Run.ChangeLevel(false, false, RunManager.ChangeLevelType.Normal);
         Frames(0.9f, 0.02f);
@@ -300,7 +325,7 @@ public class SettleRuleTests : PluginTest
 
 public class GuardTests : PluginTest
 {
-    private static ExitGames.Client.Photon.Hashtable RpcEvent(int viewId, string? name, short? shortcut = null, params object[] args)
+    private static ExitGames.Client.Photon.Hashtable RpcEvent(int viewId, string? name, byte? shortcut = null, params object[] args)
     {
         ExitGames.Client.Photon.Hashtable rpc = new() { [(byte)0] = viewId, [(byte)4] = args };
         if (name != null)
@@ -346,7 +371,7 @@ public class GuardTests : PluginTest
             PhotonNetwork.PhotonServerSettings.RpcList.Add("RPC_RequestEquip");
         }
 
-        short equip = (short)PhotonNetwork.PhotonServerSettings.RpcList.IndexOf("RPC_RequestEquip");
+        byte equip = (byte)PhotonNetwork.PhotonServerSettings.RpcList.IndexOf("RPC_RequestEquip");
         PhysGrabObject crate = HostAvatar.gameObject.AddComponent<PhysGrabObject>();
         PhotonNetwork.ExecuteRpc(RpcEvent(98765, "GrabStartedRPC", null, 1));
         PhotonNetwork.ExecuteRpc(RpcEvent(98765, null, equip));

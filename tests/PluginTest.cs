@@ -46,6 +46,13 @@ public abstract class PluginTest : IDisposable
         GameHost.HostRunLevel();
     }
 
+    /// <summary>Live join off, and no run manager view, so waiting-room mode can't start and joiners are queued.</summary>
+    protected void LoadInQueueMode(params string[] config)
+    {
+        LoadInRunLevel(new[] { "[General]", "LiveJoinActiveLevels = false" }.Concat(config).ToArray());
+        UnityEngine.Object.Destroy(Run.GetComponent<PhotonView>()!);
+    }
+
     /// <summary>A player joins, and their avatar reaches the host and is spawned by the level.</summary>
     protected static PlayerAvatar JoinAndSpawn(out Player joiner)
     {
