@@ -69,13 +69,13 @@ namespace NortaVex
 
         private static string AlranixGetRpcMethodName(Hashtable rpcData, byte methodNameKey, byte methodShortcutKey)
         {
-            // The shortcut index, which PUN sends as a byte, takes precedence over the name. An index outside RpcList falls
-            // back to the name entry instead of failing.
+            // The shortcut index, which PUN sends as a byte, takes precedence over the name. An
+            // index outside RpcList falls back to the name entry instead of failing.
             if (rpcData.ContainsKey(methodShortcutKey) && rpcData[methodShortcutKey] is byte)
             {
                 byte rpcIndex = (byte)rpcData[methodShortcutKey];
                 List<string> rpcList = PhotonNetwork.PhotonServerSettings.RpcList;
-                if (rpcIndex >= 0 && rpcIndex < rpcList.Count)
+                if (rpcIndex < rpcList.Count)
                 {
                     return rpcList[rpcIndex];
                 }

@@ -1321,7 +1321,8 @@ internal sealed class NortaVexRuntime : MonoBehaviour
 
         _alranixRunLevelCachePruned = true;
         // Switching to waiting-room mode drops all live-join tracking. Nobody is waiting to settle
-        // into this level any more, so a held scene change is replayed on the next frame.
+        // into this level any more, so AlranixProcessDelayedSceneChange replays a held scene change
+        // at once.
         _alranixHostWaitingActors.Clear();
         _nortaVexDetectedAt.Clear();
         _nortaVexReadyAt.Clear();

@@ -156,7 +156,6 @@ public class LateJoinTests : PluginTest
         Frames(0.5f);
         Plugin.AlranixLiveJoinActiveLevels.Value = false;
         Engine.Frame();
-        Engine.Frame();
         Assert.Equal("Level - Manor", Scene);
     }
 
