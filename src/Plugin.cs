@@ -129,7 +129,7 @@ internal static class NortaVexPhysGrabObjectGrabLinkPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             playerPhotonID,
-            $"PhysGrabObject.GrabLinkRPC on {((UnityEngine.Object)__instance).name}");
+            $"PhysGrabObject.GrabLinkRPC on {__instance.name}");
     }
 }
 
@@ -144,7 +144,7 @@ internal static class NortaVexPhysGrabObjectGrabPointSyncPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             playerPhotonID,
-            $"PhysGrabObject.GrabPointSyncRPC on {((UnityEngine.Object)__instance).name}");
+            $"PhysGrabObject.GrabPointSyncRPC on {__instance.name}");
     }
 }
 
@@ -159,7 +159,7 @@ internal static class NortaVexPhysGrabObjectGrabStartedPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             playerPhotonID,
-            $"PhysGrabObject.GrabStartedRPC on {((UnityEngine.Object)__instance).name}");
+            $"PhysGrabObject.GrabStartedRPC on {__instance.name}");
     }
 }
 
@@ -175,7 +175,7 @@ internal static class NortaVexPhysGrabObjectGrabPlayerAddPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             photonViewID,
-            $"PhysGrabObject.GrabPlayerAddRPC on {((UnityEngine.Object)__instance).name}");
+            $"PhysGrabObject.GrabPlayerAddRPC on {__instance.name}");
     }
 }
 
@@ -189,7 +189,7 @@ internal static class NortaVexPhysGrabObjectGrabPlayerRemovePatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             photonViewID,
-            $"PhysGrabObject.GrabPlayerRemoveRPC on {((UnityEngine.Object)__instance).name}");
+            $"PhysGrabObject.GrabPlayerRemoveRPC on {__instance.name}");
     }
 }
 
@@ -204,7 +204,7 @@ internal static class NortaVexPhysGrabObjectGrabEndedPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             playerPhotonID,
-            $"PhysGrabObject.GrabEndedRPC on {((UnityEngine.Object)__instance).name}");
+            $"PhysGrabObject.GrabEndedRPC on {__instance.name}");
     }
 }
 
@@ -219,7 +219,7 @@ internal static class NortaVexStaticGrabObjectGrabLinkPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             playerPhotonID,
-            $"StaticGrabObject.GrabLinkRPC on {((UnityEngine.Object)__instance).name}");
+            $"StaticGrabObject.GrabLinkRPC on {__instance.name}");
     }
 }
 
@@ -234,7 +234,7 @@ internal static class NortaVexStaticGrabObjectGrabPointSyncPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             playerPhotonID,
-            $"StaticGrabObject.GrabPointSyncRPC on {((UnityEngine.Object)__instance).name}");
+            $"StaticGrabObject.GrabPointSyncRPC on {__instance.name}");
     }
 }
 
@@ -248,7 +248,7 @@ internal static class NortaVexStaticGrabObjectGrabStartedPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             playerPhotonID,
-            $"StaticGrabObject.GrabStartedRPC on {((UnityEngine.Object)__instance).name}");
+            $"StaticGrabObject.GrabStartedRPC on {__instance.name}");
     }
 }
 
@@ -262,6 +262,6 @@ internal static class NortaVexStaticGrabObjectGrabEndedPatch
     {
         return NortaVexGrabGuard.TryResolveGrabber(
             playerPhotonID,
-            $"StaticGrabObject.GrabEndedRPC on {((UnityEngine.Object)__instance).name}");
+            $"StaticGrabObject.GrabEndedRPC on {__instance.name}");
     }
 }
