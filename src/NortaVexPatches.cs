@@ -35,24 +35,19 @@ namespace NortaVex
                 return true;
             }
 
-            byte targetActorsKey;
-            byte methodNameKey;
-            byte methodShortcutKey;
             // If the keys can't be resolved, nothing is filtered and every RPC passes through
             // unchanged.
-            if (!NortaVexRuntime.AlranixTryGetRpcHashtableKeys(out targetActorsKey, out methodNameKey, out methodShortcutKey))
+            if (!NortaVexRuntime.AlranixTryGetRpcHashtableKeys(out byte viewIdKey, out byte methodNameKey, out byte methodShortcutKey))
             {
                 return true;
             }
 
-            int photonViewId;
             // The entry under this key is treated as the PhotonView id. A missing or non-int value
             // leaves the call to Photon's own handling.
-            if (rpcData == null || !rpcData.ContainsKey(targetActorsKey) || !(rpcData[targetActorsKey] is int))
+            if (rpcData == null || !rpcData.ContainsKey(viewIdKey) || !(rpcData[viewIdKey] is int photonViewId))
             {
                 return true;
             }
-            photonViewId = (int)rpcData[targetActorsKey];
 
             // The message is dropped only when the target view no longer exists locally; calls for
             // live views always run normally.
@@ -71,9 +66,8 @@ namespace NortaVex
         {
             // The shortcut index, which PUN sends as a byte, takes precedence over the name. An
             // index outside RpcList falls back to the name entry instead of failing.
-            if (rpcData.ContainsKey(methodShortcutKey) && rpcData[methodShortcutKey] is byte)
+            if (rpcData.ContainsKey(methodShortcutKey) && rpcData[methodShortcutKey] is byte rpcIndex)
             {
-                byte rpcIndex = (byte)rpcData[methodShortcutKey];
                 List<string> rpcList = PhotonNetwork.PhotonServerSettings.RpcList;
                 if (rpcIndex < rpcList.Count)
                 {

@@ -296,12 +296,12 @@ internal sealed class NortaVexRuntime : MonoBehaviour
     /// PUN keys its RPC event hashtable by private static bytes: the target view id, the method name
     /// and the RpcList shortcut. Returns false when any of them can't be read, so nothing is filtered.
     /// </summary>
-    internal static bool AlranixTryGetRpcHashtableKeys(out byte targetActorsKey, out byte methodNameKey, out byte methodShortcutKey)
+    internal static bool AlranixTryGetRpcHashtableKeys(out byte viewIdKey, out byte methodNameKey, out byte methodShortcutKey)
     {
         object? viewKey = AlranixPhotonKeyByteZeroField?.GetValue(null);
         object? nameKey = AlranixPhotonKeyByteThreeField?.GetValue(null);
         object? shortcutKey = AlranixPhotonKeyByteFiveField?.GetValue(null);
-        targetActorsKey = viewKey is byte viewKeyByte ? viewKeyByte : default;
+        viewIdKey = viewKey is byte viewKeyByte ? viewKeyByte : default;
         methodNameKey = nameKey is byte nameKeyByte ? nameKeyByte : default;
         methodShortcutKey = shortcutKey is byte shortcutKeyByte ? shortcutKeyByte : default;
         return viewKey is byte && nameKey is byte && shortcutKey is byte;
